@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace AlteVex
+{
+    /// <summary>
+    /// App.xaml 的互動邏輯
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+
+}
