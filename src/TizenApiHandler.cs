@@ -769,4 +769,34 @@ namespace AlteVex
         [System.Text.Json.Serialization.JsonPropertyName("callId")]
         public string CallId { get; set; } = string.Empty;
     }
+
+    public class TizenFileInfo
+    {
+        [System.Text.Json.Serialization.JsonPropertyName("fullPath")]
+        public string FullPath { get; set; } = string.Empty;
+        [System.Text.Json.Serialization.JsonPropertyName("name")]
+        public string Name { get; set; } = string.Empty;
+        [System.Text.Json.Serialization.JsonPropertyName("isFile")]
+        public bool IsFile { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("isDirectory")]
+        public bool IsDirectory { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("fileSize")]
+        public long FileSize { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("modified")]
+        public DateTime Modified { get; set; }
+    }
+
+    public class TizenDirectoryInfo
+    {
+        [System.Text.Json.Serialization.JsonPropertyName("fullPath")]
+        public string FullPath { get; set; } = string.Empty;
+        [System.Text.Json.Serialization.JsonPropertyName("name")]
+        public string Name { get; set; } = string.Empty;
+        [System.Text.Json.Serialization.JsonPropertyName("isFile")]
+        public bool IsFile { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("isDirectory")]
+        public bool IsDirectory { get; set; }
+        [System.Text.Json.Serialization.JsonPropertyName("modified")]
+        public DateTime Modified { get; set; }
+    }
 }
