@@ -717,7 +717,7 @@ namespace AlteVex
             {
                 actualPath = _documentsPath + virtualPath;
             }
-            return EnsureWithinDocumentsPath(actualPath.Replace('/', '\\'));
+            return EnsureWithinDocumentsPath(actualPath.Replace('/', Path.DirectorySeparatorChar));
         }
 
         private string EnsureWithinDocumentsPath(string path)
