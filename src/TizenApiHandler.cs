@@ -444,6 +444,10 @@ namespace AlteVex
             {
                 Directory.Move(actualPath, actualNewPath);
             }
+            else
+            {
+                throw new FileNotFoundException($"Path not found: {oldName}");
+            }
             DebugHelper.LogSuccess($"Renamed from {actualPath} to {actualNewPath}");
             return true;
         }
@@ -602,7 +606,7 @@ namespace AlteVex
             try
             {
                 // 這比依賴外部的 System.Text.Encoding.Default 配置更直接。
-                return System.Text.Encoding.UTF8.GetString(resultBytes);
+                return new System.Text.UTF8Encoding(false, true).GetString(resultBytes);
             }
             catch
             {

@@ -120,6 +120,13 @@ public class TizenApiHandlerTests : IDisposable
         Assert.Equal("héllo AB!", (await Result("tizen.stream.read", reader, 100)).GetString());
         await AssertFails("tizen.file.openStream", path, "x");
 
+        var binaryPath = _folder + "/data.bin";
+        var binaryWriter = (await Result("tizen.file.openStream", binaryPath, "w")).GetProperty("streamId").GetString()!;
+        await Result("tizen.stream.writeBytes", binaryWriter, new[] { 0x89, 0xFF, 0x00 });
+        await Result("tizen.stream.close", binaryWriter);
+        var binaryReader = (await Result("tizen.file.openStream", binaryPath, "r")).GetProperty("streamId").GetString()!;
+        Assert.Equal("if8A", (await Result("tizen.stream.read", binaryReader, 100)).GetString());
+
         await AssertFails("tizen.file.openStream", path, "w");
         _handler.Dispose();
         await AssertFails("tizen.stream.read", reader, 1);
