@@ -14,6 +14,7 @@ public partial class MainWindow : Window
 {
     private EmbeddedResourceServer? _resourceServer;
     private TizenApiHandler? _tizenApiHandler;
+    private string? _baseUrl;
 
     // 全螢幕相關
     private bool _isFullScreen;
@@ -205,10 +206,11 @@ public partial class MainWindow : Window
         try
         {
             var baseUrl = await _resourceServer.StartAsync();
+            _baseUrl = baseUrl;
             DebugHelper.LogSuccess("嵌入式資源伺服器已啟動: " + baseUrl);
 
             // 設置 API 基礎 URL 到 JavaScript
-            await webView.CoreWebView2.ExecuteScriptAsync(
+            await webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
                 $"window.tizenAPIBaseUrl = '{baseUrl}';");
 
             // 直接使用伺服器載入主要的 index.html（嵌入式資源 或 本地檔案）
@@ -225,6 +227,13 @@ public partial class MainWindow : Window
     {
         try
         {
+            // 只接受本機資源伺服器頁面送來的訊息
+            if (_baseUrl == null || !args.Source.StartsWith(_baseUrl, StringComparison.OrdinalIgnoreCase))
+            {
+                DebugHelper.LogWarning($"[C#] Ignored message from untrusted source: {args.Source}");
+                return;
+            }
+
             var message = args.TryGetWebMessageAsString();
             DebugHelper.Log($"[C#] Received message from JS: {message}");
 
