@@ -134,11 +134,11 @@ namespace AlteVex
         {
             using SHA256 sha = SHA256.Create();
             byte[] hash = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(systemId));
-            byte[] guidBtye = new byte[16];
-            Array.Copy(hash, guidBtye, 16);
-            guidBtye[7] = (byte)((guidBtye[7] & 0x0F) | 0x40);
-            guidBtye[8] = (byte)((guidBtye[8] & 0x3F) | 0x80);
-            Guid guid = new Guid(guidBtye);
+            byte[] guidBytes = new byte[16];
+            Array.Copy(hash, guidBytes, 16);
+            guidBytes[7] = (byte)((guidBytes[7] & 0x0F) | 0x40);
+            guidBytes[8] = (byte)((guidBytes[8] & 0x3F) | 0x80);
+            Guid guid = new Guid(guidBytes);
             return guid.ToString("N");
         }
 
