@@ -317,14 +317,12 @@ namespace AlteVex
             if (File.Exists(actualPath))
             {
                 FileInfo fileInfo = new FileInfo(actualPath);
-                var result = new { fullPath = virtualPath, name = fileInfo.Name, isFile = true, isDirectory = false, fileSize = fileInfo.Length, modified = fileInfo.LastWriteTime };
-                return result;
+                return new { fullPath = virtualPath, name = fileInfo.Name, isFile = true, isDirectory = false, fileSize = fileInfo.Length, modified = fileInfo.LastWriteTime };
             }
             if (Directory.Exists(actualPath))
             {
                 DirectoryInfo dirInfo = new DirectoryInfo(actualPath);
-                var result = new { fullPath = virtualPath, name = dirInfo.Name, isFile = false, isDirectory = true, modified = dirInfo.LastWriteTime };
-                return result;
+                return new { fullPath = virtualPath, name = dirInfo.Name, isFile = false, isDirectory = true, modified = dirInfo.LastWriteTime };
             }
             throw new FileNotFoundException($"Path not found: {virtualPath}");
         }
