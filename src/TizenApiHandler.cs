@@ -412,7 +412,7 @@ namespace AlteVex
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
-                    DebugHelper.LogWarning($"[MOVE_RETRY] Attempt #{attempt + 1} failed with {ex.GetType().Name}: {ex.Message}. Retrying in {200} ms...");
+                    DebugHelper.LogWarning($"[MOVE_RETRY] Attempt #{attempt + 1} failed with {ex.GetType().Name}: {ex.Message}. Retrying in 200 ms...");
                     if (attempt == maxRetries - 1)
                     {
                         DebugHelper.LogError($"[MOVE_FAIL] Move failed after {maxRetries} retries.");
